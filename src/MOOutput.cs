@@ -411,6 +411,17 @@ namespace MnetObjMdbExt
 
 		private unsafe NetObjMdbExt* pMyNetObject;
 
+		public unsafe netObjMdbExt(string IpAddress, int Port)
+		{
+			pMyNetObject = MnetObjMdbExt.NativeMethods.NetObjMdbExtOpen(IpAddress, Port);
+		}
+
+		public unsafe uint GetResponse(ModbusResponseAPDU RespApdu)
+		{
+			uint tmp = MnetObjMdbExt.NativeMethods.GetResponse(pMyNetObject, out RespApdu.CodeResponse, RespApdu.ResponseData);
+			return tmp;
+		}
+
 		public unsafe uint Close()
 		{
 			uint tmp = MnetObjMdbExt.NativeMethods.NetObjectClose((MnetObjMdbExt.NetObject*)pMyNetObject);

@@ -13,6 +13,8 @@ namespace MnetObjMdbExt
 
 	internal static unsafe class NativeMethods
 	{
+		[DllImport("netObjMdbExt")] public static extern NetObjMdbExt* NetObjMdbExtOpen(string IpAddress, int Port);
+		[DllImport("netObjMdbExt")] public static extern uint GetResponse(NetObjMdbExt* pNetObject, out byte CodeResponse, byte[] ResponseData);
 		[DllImport("netObjMdbExt")] public static extern uint NetObjectClose(NetObject* pNetObject);
 		[DllImport("netObjMdbExt")] public static extern uint NetObjectGetLastError(NetObject* pNetObject);
 		[DllImport("netObjMdbExt")] public static extern int NetObjectGetModbusSlave(NetObject* pNetObject);

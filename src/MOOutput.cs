@@ -83,7 +83,7 @@ namespace MnetObjMdbExt
 			this.MoreFollows = RespApdu.ResponseData[3];
 			this.NextObjectId = RespApdu.ResponseData[4];
 			this.NumberOfObject = RespApdu.ResponseData[5];
-			this.Obj = new MnetObjMdbExt.DeviceObject[NumberOfObject];
+			this.Obj = new DeviceObject[NumberOfObject];
 			int tmp = 6;
 			for(int i = 0;i < NumberOfObject;i++)
 			{
@@ -413,109 +413,93 @@ namespace MnetObjMdbExt
 
 		public unsafe netObjMdbExt(string IpAddress, int Port)
 		{
-			pMyNetObject = MnetObjMdbExt.NativeMethods.NetObjMdbExtOpen(IpAddress, Port);
+			pMyNetObject = NativeMethods.NetObjMdbExtOpen(IpAddress, Port);
 		}
 
 		public unsafe uint GetResponse(ModbusResponseAPDU RespApdu)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.GetResponse(pMyNetObject, out RespApdu.CodeResponse, RespApdu.ResponseData);
-			return tmp;
+			return NativeMethods.GetResponse(pMyNetObject, out RespApdu.CodeResponse, RespApdu.ResponseData);
 		}
 
 		public unsafe uint Close()
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.NetObjectClose((MnetObjMdbExt.NetObject*)pMyNetObject);
-			return tmp;
+			return NativeMethods.NetObjectClose((NetObject*)pMyNetObject);
 		}
 
 		public unsafe uint GetLastError()
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.NetObjectGetLastError((MnetObjMdbExt.NetObject*)pMyNetObject);
-			return tmp;
+			return NativeMethods.NetObjectGetLastError((NetObject*)pMyNetObject);
 		}
 
 		public unsafe int GetModbusSlave()
 		{
-			int tmp = MnetObjMdbExt.NativeMethods.NetObjectGetModbusSlave((MnetObjMdbExt.NetObject*)pMyNetObject);
-			return tmp;
+			return NativeMethods.NetObjectGetModbusSlave((NetObject*)pMyNetObject);
 		}
 
 		public unsafe void SetModbusSlave(int mbs)
 		{
-			MnetObjMdbExt.NativeMethods.NetObjectSetModbusSlave((MnetObjMdbExt.NetObject*)pMyNetObject,mbs);
+			NativeMethods.NetObjectSetModbusSlave((NetObject*)pMyNetObject,mbs);
 		}
 
 		public unsafe uint SetReceiveTimeout(int TimeOut)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.NetObjectSetReceiveTimeout((MnetObjMdbExt.NetObject*)pMyNetObject,TimeOut);
-			return tmp;
+			return NativeMethods.NetObjectSetReceiveTimeout((NetObject*)pMyNetObject,TimeOut);
 		}
 
 		public unsafe uint Diagnostics_Req(ushort SubFct, ushort Data)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.Diagnostics(pMyNetObject, SubFct, Data);
-			return tmp;
+			return NativeMethods.Diagnostics(pMyNetObject, SubFct, Data);
 		}
 
 		public unsafe uint ReadCoils_Req(ushort StartingAddress, ushort Quantity)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.ReadCoils(pMyNetObject, StartingAddress, Quantity);
-			return tmp;
+			return NativeMethods.ReadCoils(pMyNetObject, StartingAddress, Quantity);
 		}
 
 		public unsafe uint ReadDiscreteInputs_Req(ushort StartingAddress, ushort Quantity)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.ReadDiscreteInputs(pMyNetObject, StartingAddress, Quantity);
-			return tmp;
+			return NativeMethods.ReadDiscreteInputs(pMyNetObject, StartingAddress, Quantity);
 		}
 
 		public unsafe uint ReadHoldingRegisters_Req(ushort StartingAddress, ushort Quantity)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.ReadHoldingRegisters(pMyNetObject, StartingAddress, Quantity);
-			return tmp;
+			return NativeMethods.ReadHoldingRegisters(pMyNetObject, StartingAddress, Quantity);
 		}
 
 		public unsafe uint ReadInputRegisters_Req(ushort StartingAddress, ushort Quantity)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.ReadInputRegisters(pMyNetObject, StartingAddress, Quantity);
-			return tmp;
+			return NativeMethods.ReadInputRegisters(pMyNetObject, StartingAddress, Quantity);
 		}
 
 		public unsafe uint WriteSingleCoil_Req(ushort CoilAddress, ushort CoilValue)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.WriteSingleCoil(pMyNetObject, CoilAddress, CoilValue);
-			return tmp;
+			return NativeMethods.WriteSingleCoil(pMyNetObject, CoilAddress, CoilValue);
 		}
 
 		public unsafe uint WriteSingleRegister_Req(ushort RegisterAddress, ushort RegisterValue)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.WriteSingleRegister(pMyNetObject, RegisterAddress, RegisterValue);
-			return tmp;
+			return NativeMethods.WriteSingleRegister(pMyNetObject, RegisterAddress, RegisterValue);
 		}
 
 		public unsafe uint ReadExceptionStatus_Req()
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.ReadExceptionStatus(pMyNetObject);
-			return tmp;
+			return NativeMethods.ReadExceptionStatus(pMyNetObject);
 		}
 
 		public unsafe uint GetCommEventCounter_Req()
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.GetCommEventCounter(pMyNetObject);
-			return tmp;
+			return NativeMethods.GetCommEventCounter(pMyNetObject);
 		}
 
 		public unsafe uint WriteMaskRegister_Req(ushort RegisterAddress,ushort AndMask, ushort OrMask)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.WriteMaskRegister(pMyNetObject, RegisterAddress, AndMask, OrMask);
-			return tmp;
+			return NativeMethods.WriteMaskRegister(pMyNetObject, RegisterAddress, AndMask, OrMask);
 		}
 
 
 		public unsafe uint ReadDeviceIdentification_Req(byte ReadDeviceIdCode, byte ObjectId)
 		{
-			uint tmp = MnetObjMdbExt.NativeMethods.ReadDeviceIdentification(pMyNetObject, ReadDeviceIdCode, ObjectId);
-			return tmp;
+			return NativeMethods.ReadDeviceIdentification(pMyNetObject, ReadDeviceIdCode, ObjectId);
 		}
 	}
 }

@@ -29,7 +29,7 @@ public class DecoderTests
 		ReadFileRecord_Rsp read = new ReadFileRecord_Rsp(Apdu(10, 5, 6, 0x0D, 0x0C, 0x40, 0x00, 3, 6, 0x33, 0x00));
 		Assert.Null(read.FileRecord[2]);
 		Assert.Equal(new ushort[] { 0x0C0D, 0x0040 }, read.FileRecord[0].RecordData);
-		Assert.Equal((byte)3, read.FileRecord[1].RecordLength);
+		Assert.Equal(3, read.FileRecord[1].RecordLength);
 		Assert.Equal(new ushort[] { 0x0033 }, read.FileRecord[1].RecordData);
 
 		WriteFileRecord_Rsp write = new WriteFileRecord_Rsp(Apdu(11, 6, 0x04, 0x00, 0x07, 0x00, 0x02, 0x00, 0xAF, 0x06, 0x10, 0x00));

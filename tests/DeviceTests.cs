@@ -106,7 +106,7 @@ public class DeviceTests : IClassFixture<DeviceFixture>, IDisposable
 		WriteMaskRegister_Rsp mask = new WriteMaskRegister_Rsp(Answer(device.WriteMaskRegister_Req(9, 0x00F0, 0x0A00), 22));
 		Assert.Equal(new ushort[] { 9, 0x00F0, 0x0A00 }, new ushort[] { mask.RegisterAddress, mask.AndMask, mask.OrMask });
 		ReadHoldingRegisters_Rsp read = new ReadHoldingRegisters_Rsp(Answer(device.ReadHoldingRegisters_Req(9, 1), 3));
-		Assert.Equal((ushort)((109 & 0x00F0) | 0x0A00), read.RegisterValue[0]);
+		Assert.Equal((109 & 0x00F0) | 0x0A00, read.RegisterValue[0]);
 	}
 
 	[Fact]
